@@ -22,7 +22,7 @@ namespace AutoUpdate
 
 		public void Show(string Message)
 		{
-            this.myLabel1.Text = "系统正在处理中...请稍候！";
+            this.myLabel1.Text = Message;
             this.Show();
             try
             {

@@ -416,7 +416,7 @@ namespace AutoUpdate
             // 
             this.OfflineLogin.BackColor = System.Drawing.Color.Transparent;
             this.OfflineLogin.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.OfflineLogin.Location = new System.Drawing.Point(408, 286);
+            this.OfflineLogin.Location = new System.Drawing.Point(408, 196);
             this.OfflineLogin.Name = "OfflineLogin";
             this.OfflineLogin.Size = new System.Drawing.Size(83, 32);
             this.OfflineLogin.TabIndex = 18;
