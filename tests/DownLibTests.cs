@@ -27,6 +27,8 @@ namespace AutoUpdate.Tests
 				seen.Add(Status);
 			};
 			downloader.Start();
+			//Start 返回前已离开 done，窗体的计时器不会再次开始同一文件
+			Assert.Equal(new DStatus[] { DStatus.startingGetResponse }, seen.ToArray());
 			DateTime end = DateTime.Now.AddSeconds(10);
 			while (DateTime.Now < end && !seen.Contains(DStatus.done) && !seen.Contains(DStatus.errorWithRetry))
 			{
@@ -44,7 +46,6 @@ namespace AutoUpdate.Tests
 			using (SiteServer server = new SiteServer(TestSupport.Site))
 			{
 				List<DStatus> seen = Download("http://" + server.Address + "/readme.txt", folder);
-				Assert.Equal(DStatus.startingGetResponse, seen[0]);
 				Assert.Equal(DStatus.done, seen[seen.Count - 1]);
 			}
 			Assert.Equal(File.ReadAllBytes(Path.Combine(TestSupport.Site, "readme.txt")), File.ReadAllBytes(Path.Combine(folder, "readme.txt")));

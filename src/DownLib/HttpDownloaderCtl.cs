@@ -85,7 +85,7 @@ namespace AutoUpdate.DownLib
 			string url = urlDownload;
 			context = SynchronizationContext.Current;
 			if (!retry)
-				Report(id, "连接中...", DStatus.startingGetResponse, 0, 0, TimeSpan.Zero, 0);
+				Deliver(id, "连接中...", DStatus.startingGetResponse, 0, 0, TimeSpan.Zero, 0);
 			Thread thread = new Thread(delegate() { Download(id, url, retry); });
 			thread.IsBackground = true;
 			thread.Start();
@@ -149,28 +149,29 @@ namespace AutoUpdate.DownLib
 		//在窗体线程上报告状态
 		private void Report(int id, string message, DStatus status, long fullSize, long current, TimeSpan left, double speed)
 		{
-			SendOrPostCallback callback = delegate(object state)
-			{
-				if (id != runId)
-					return;
-				lastStatus = status;
-				if (fullSize > 0)
-				{
-					int percent = (int)(current * 100 / fullSize);
-					if (progrBar != null)
-						progrBar.Value = percent;
-					if (ftpToolStripProgressBar != null)
-						ftpToolStripProgressBar.Value = percent;
-					if (progressLabel != null)
-						progressLabel.Text = percent + "%";
-				}
-				if (StatusUpdateEvent != null)
-					StatusUpdateEvent(message, status, fullSize, current, left, speed);
-			};
 			if (context == null)
-				callback(null);
+				Deliver(id, message, status, fullSize, current, left, speed);
 			else
-				context.Post(callback, null);
+				context.Post(delegate(object state) { Deliver(id, message, status, fullSize, current, left, speed); }, null);
+		}
+
+		private void Deliver(int id, string message, DStatus status, long fullSize, long current, TimeSpan left, double speed)
+		{
+			if (id != runId)
+				return;
+			lastStatus = status;
+			if (fullSize > 0)
+			{
+				int percent = (int)(current * 100 / fullSize);
+				if (progrBar != null)
+					progrBar.Value = percent;
+				if (ftpToolStripProgressBar != null)
+					ftpToolStripProgressBar.Value = percent;
+				if (progressLabel != null)
+					progressLabel.Text = percent + "%";
+			}
+			if (StatusUpdateEvent != null)
+				StatusUpdateEvent(message, status, fullSize, current, left, speed);
 		}
 	}
 }
