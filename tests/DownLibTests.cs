@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using AutoUpdate.DownLib;
@@ -51,10 +54,24 @@ namespace AutoUpdate.Tests
 			Assert.Equal(File.ReadAllBytes(Path.Combine(TestSupport.Site, "readme.txt")), File.ReadAllBytes(Path.Combine(folder, "readme.txt")));
 		}
 
+		//端口不通，或连接在文件收完之前断开，都要重试而不是完成
 		[Fact]
-		public void ClosedPortGivesErrorWithRetry()
+		public void ClosedPortOrCutConnectionGivesErrorWithRetry()
 		{
 			List<DStatus> seen = Download("http://127.0.0.1:" + SiteServer.FreePort() + "/readme.txt", TestSupport.NewFolder());
+			Assert.Equal(DStatus.errorWithRetry, seen[seen.Count - 1]);
+
+			TcpListener cut = new TcpListener(IPAddress.Loopback, 0);
+			cut.Start();
+			cut.BeginAcceptSocket(delegate(IAsyncResult result)
+			{
+				Socket socket = cut.EndAcceptSocket(result);
+				socket.Receive(new byte[4096]);
+				socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\nConnection: close\r\n\r\n" + new string('x', 5000)));
+				socket.Close();
+			}, null);
+			seen = Download("http://" + cut.LocalEndpoint + "/readme.txt", TestSupport.NewFolder());
+			cut.Stop();
 			Assert.Equal(DStatus.errorWithRetry, seen[seen.Count - 1]);
 		}
 	}

@@ -137,6 +137,9 @@ namespace AutoUpdate.DownLib
 						TimeSpan left = fullSize > current ? TimeSpan.FromSeconds((fullSize - current) / 1024.0 / speed) : TimeSpan.Zero;
 						Report(id, "正在下载...", DStatus.receivingData, fullSize, current, left, speed);
 					}
+					//连接在收完 ContentLength 之前断开时不算完成，重试下载
+					if (current < fullSize)
+						throw new IOException("连接已断开，文件未下载完整");
 				}
 				Report(id, "下载完成", DStatus.done, 0, 0, TimeSpan.Zero, 0);
 			}
