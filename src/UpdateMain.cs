@@ -87,7 +87,7 @@ namespace AutoUpdate
         }
 
 
-		private void httpDownloaderCtl1_StatusUpdateEvent(string Message, DStatus Status, long FullSize, long CurrentBytes, TimeSpan EstimatedTimeLeft, double Speed)
+		private void httpDownloader1_StatusUpdateEvent(string Message, DStatus Status, long FullSize, long CurrentBytes, TimeSpan EstimatedTimeLeft, double Speed)
 		{
 			lb_ElseTime.Text = BaseDownloader.TimeSpanToString(EstimatedTimeLeft);
             lb_Speed.Text = Speed.ToString("F1") + " KB/s";
@@ -410,7 +410,7 @@ namespace AutoUpdate
             this.httpDownloader1.TimeOut = 20000;
             this.httpDownloader1.URLDownload = null;
             this.httpDownloader1.Visible = false;
-            this.httpDownloader1.StatusUpdateEvent += new AutoUpdate.DownLib.UpdateDelegate(this.httpDownloaderCtl1_StatusUpdateEvent);
+            this.httpDownloader1.StatusUpdateEvent += new AutoUpdate.DownLib.UpdateDelegate(this.httpDownloader1_StatusUpdateEvent);
             // 
             // OfflineLogin
             // 
