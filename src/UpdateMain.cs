@@ -77,7 +77,7 @@ namespace AutoUpdate
                 }
             }
            
-           ((Form)myStateBar).Close();
+           myStateBar.Close();
         }
 
         //当窗口被关闭
