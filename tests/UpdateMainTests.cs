@@ -9,7 +9,7 @@ namespace AutoUpdate.Tests
 {
 	public class UpdateMainTests
 	{
-		//作业 1 至 4：如用户那样运行 AutoUpdate.exe，内网不通时从外网升级，安装后启动主程序并自行退出
+		//如用户那样运行 AutoUpdate.exe，内网不通时从外网升级，安装后启动主程序并自行退出
 		[Fact]
 		public void UpdatesFromServerInstallsAndStartsMainApp()
 		{
@@ -49,7 +49,7 @@ namespace AutoUpdate.Tests
 			Assert.Equal(0, process.ExitCode);
 		}
 
-		//作业 5：服务器不通时，“登录系统>>”出现在窗口内且不压住可见控件；点击后记下 OK、启动主程序并关闭
+		//服务器不通时，“登录系统>>”出现在窗口内且不压住可见控件；点击后记下 OK、启动主程序并关闭
 		[Fact]
 		public void OfflineLoginShowsInsideWindowAndStartsMainApp()
 		{
@@ -85,7 +85,7 @@ namespace AutoUpdate.Tests
 			TestSupport.WaitForMainApp(TestSupport.Output, 1);
 		}
 
-		//作业 6：点击“关闭”，升级程序退出
+		//点击“关闭”，升级程序退出
 		[Fact]
 		public void CloseLinkExits()
 		{
@@ -100,7 +100,7 @@ namespace AutoUpdate.Tests
 			Assert.False(form.Visible);
 		}
 
-		//作业 7：状态窗口显示所给的提示
+		//状态窗口显示所给的提示
 		[Fact]
 		public void StateBarShowsMessage()
 		{
